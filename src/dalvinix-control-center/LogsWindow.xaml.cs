@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace DalviNix.ControlCenter;
+
+public partial class LogsWindow : Window
+{
+    public LogsWindow()
+    {
+        InitializeComponent();
+    }
+}
