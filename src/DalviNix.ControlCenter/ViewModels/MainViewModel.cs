@@ -318,7 +318,7 @@ public sealed class MainViewModel : ObservableObject
         {
             _licensePayload = payload;
             ApplyPayloadToDashboard(payload);
-            _state = _timeTrustService.Touch(_state, clockSuspicious: false);
+            _state = _timeTrustService.Touch(_state, trustedOnline: false);
             await _localStore.SaveAsync(_state, CancellationToken.None);
             IsActivated = true;
             ConnectionStatus = "Offline lisans belgesi gecerli";
@@ -438,7 +438,7 @@ public sealed class MainViewModel : ObservableObject
             LastTrustedUtc = payload.IssuedAt,
             LastOnlineValidationUtc = null,
             InstallDirectory = InstallDirectory
-        }, clockSuspicious: false);
+        }, trustedOnline: false);
         await _localStore.SaveAsync(_state, cancellationToken);
         _licensePayload = payload;
         ApplyPayloadToDashboard(payload);
@@ -691,7 +691,7 @@ public sealed class MainViewModel : ObservableObject
             ApiBaseUrl = _configuration.ApiBaseUrl,
             OfflineLicenseDocument = response.OfflineLicenseDocument,
             InstallDirectory = InstallDirectory
-        }, clockSuspicious: true);
+        }, trustedOnline: true);
         await _localStore.SaveAsync(_state, cancellationToken);
         _licensePayload = payload;
         ApplyPayloadToDashboard(payload);
