@@ -75,6 +75,13 @@ public sealed class ControlCenterHost : IDisposable
         Assert.True(condition());
     }
 
+    /// <summary>Executes the command and waits until it has run.</summary>
+    public static async Task RunAsync(AsyncRelayCommand command)
+    {
+        command.Execute(null);
+        await WaitUntil(() => command.CanExecute(null));
+    }
+
     public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
