@@ -19,7 +19,7 @@ public sealed class ControlCenterHost : IDisposable
     private readonly string _root = Directory.CreateTempSubdirectory("dalvinix-tests-").FullName;
     private readonly ServiceProvider _services;
 
-    public ControlCenterHost(Func<AppConfiguration, AppConfiguration>? configure = null, StartupOptions? startupOptions = null)
+    public ControlCenterHost(Func<AppConfiguration, AppConfiguration>? configure = null)
     {
         var configuration = new AppConfiguration
         {
@@ -31,7 +31,7 @@ public sealed class ControlCenterHost : IDisposable
         Paths = new ControlCenterPaths(Configuration);
 
         var services = new ServiceCollection();
-        services.AddSingleton(startupOptions ?? StartupOptions.FromArguments([]));
+        services.AddSingleton(StartupOptions.FromArguments([]));
         services.AddSingleton(Configuration);
         services.AddSingleton(Paths);
         services.AddSingleton<IAppLogger>(new FileAppLogger(Paths));
@@ -53,7 +53,6 @@ public sealed class ControlCenterHost : IDisposable
 
     public AppConfiguration Configuration { get; }
     public ControlCenterPaths Paths { get; }
-    public string Root => _root;
     public MainViewModel ViewModel => Get<MainViewModel>();
     public DalviNixInstallationService Installation => Get<DalviNixInstallationService>();
 
