@@ -40,7 +40,7 @@ public static class DalviNixApi
                 ? Directory.GetFiles(Path.Combine(releases, channel), "DalviNix-*.zip")
                     .Select(path => (Path: path, Version: Version.TryParse(Path.GetFileNameWithoutExtension(path)["DalviNix-".Length..], out var version) ? version : null))
                     .Where(release => release.Version is not null)
-                    .MaxBy(release => release.Version)
+                    .OrderByDescending(release => release.Version).FirstOrDefault()
                 : default;
             if (latest.Path is null)
                 return Results.Json(new { ok = false, error = $"{channel} kanalinda DalviNix surumu bulunamadi." }, statusCode: 404);
