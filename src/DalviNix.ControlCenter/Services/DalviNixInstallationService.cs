@@ -169,11 +169,8 @@ public sealed class DalviNixInstallationService
 
         try
         {
-            if (IsRunning())
-            {
-                var stopResult = await StopAsync(cancellationToken);
-                if (!stopResult.Success) return stopResult;
-            }
+            var stopResult = await StopAsync(cancellationToken);
+            if (!stopResult.Success) return stopResult;
 
             await Task.Run(() =>
             {
