@@ -35,6 +35,17 @@ public sealed class InstalledDalviNixTests
 
         Assert.Equal(["1.0.0"], viewModel.Versions.Select(version => version.Version));
         Assert.Empty(Directory.GetFileSystemEntries(host.Paths.BackupDirectory));
+
+        // A listed version whose folder is gone since: the failure stays shown.
+        foreach (var command in new[] { viewModel.ActivateCommand, viewModel.DeleteCommand })
+        {
+            var gone = Directory.CreateDirectory(Path.Combine(host.Paths.BackupDirectory, "0.9.0"));
+            viewModel.RefreshVersions();
+            viewModel.SelectedVersion = viewModel.Versions[1];
+            gone.Delete();
+            command.Execute(null);
+            await ControlCenterHost.WaitUntil(() => viewModel.Message == "0.9.0 surumu bulunamadi.");
+        }
     }
 
     [Fact]

@@ -80,8 +80,8 @@ public sealed class InstalledVersionsViewModel : ObservableObject
     {
         Message = $"{version.Version} sürümüne dönülüyor.";
         var result = await _installationService.ActivateInstalledVersionAsync(version.Version, cancellationToken);
-        Message = result.Message;
         RefreshVersions();
+        Message = result.Message;
         if (result.Success)
         {
             Message = $"{result.Message} Güncellemeler kontrol ediliyor.";
@@ -102,8 +102,8 @@ public sealed class InstalledVersionsViewModel : ObservableObject
         if (!_confirmDelete(version)) return;
         Message = $"{version.Version} sürümü siliniyor.";
         var result = await _installationService.DeleteInstalledVersionAsync(version.Version, cancellationToken);
-        Message = result.Message;
         RefreshVersions();
+        Message = result.Message;
         if (result.Success)
         {
             Message = $"{result.Message} Güncellemeler kontrol ediliyor.";
