@@ -52,12 +52,11 @@ public partial class App : Application
     {
         var configuration = AppConfiguration.Load();
         var paths = new ControlCenterPaths(configuration);
-        var file_logger = new FileAppLogger(paths);
 
         services.AddSingleton(startupOptions);
         services.AddSingleton(configuration);
         services.AddSingleton(paths);
-        services.AddSingleton<IAppLogger>(file_logger);
+        services.AddSingleton<IAppLogger>(new FileAppLogger(paths));
         services.AddSingleton<DeviceFingerprintService>();
         services.AddSingleton<SecureLocalStore>();
         services.AddSingleton<LicenseCryptoService>();
