@@ -142,10 +142,10 @@ public partial class MainWindow : Window
 
     private void PositionNearBottomRight()
     {
-        var work_area = SystemParameters.WorkArea;
+        var workArea = SystemParameters.WorkArea;
         var width = ActualWidth > 0 ? ActualWidth : Width;
         var height = ActualHeight > 0 ? ActualHeight : Height;
-        Left = Math.Max(work_area.Left, work_area.Right - width);
-        Top = Math.Max(work_area.Top, work_area.Bottom - height);
+        Left = Math.Max(workArea.Left, workArea.Right - width);
+        Top = Math.Max(workArea.Top, workArea.Bottom - height);
     }
 }
